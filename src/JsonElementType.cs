@@ -1,0 +1,11 @@
+namespace BrivaNix
+{
+    public enum JsonElementType
+    {
+        OBJECT = 1,
+        ARRAY,
+        STRING,
+        NUMBER,
+        BOOLEAN
+    }
+}
