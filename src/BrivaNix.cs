@@ -170,9 +170,9 @@ namespace BrivaNix
                     switch (userInfo.userPrivilege)
                     {
                         case 0: return 0;
-                        case 1: return 2;
-                        case 2: return 6;
-                        case 3: return 14;
+                        case 2: return 1;
+                        case 6: return 2;
+                        case 14: return 3;
                     }
                     return 2;
             }
