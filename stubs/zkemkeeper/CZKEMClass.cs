@@ -145,6 +145,18 @@ namespace zkemkeeper
             return save();
         }
 
+        /// <summary>
+        /// Changes a user and saves; false when there is no such user.
+        /// </summary>
+        private bool change(String id, Action<User> edit)
+        {
+            User user = find(id);
+            if (user == null)
+                return false;
+            edit(user);
+            return save();
+        }
+
         private bool deleteEnrollData(String id, int backupNumber)
         {
             User user = find(id);
@@ -334,11 +346,7 @@ namespace zkemkeeper
 
         public bool SSR_EnableUser(int machineNumber, String userId, bool enabled)
         {
-            User user = find(userId);
-            if (user == null)
-                return false;
-            user.Enabled = enabled;
-            return save();
+            return change(userId, user => user.Enabled = enabled);
         }
 
         /// <summary>
@@ -378,20 +386,12 @@ namespace zkemkeeper
         public bool SetUserTmpExStr(int machineNumber, String userId, int fingerIndex, int flag,
             String template)
         {
-            User user = find(userId);
-            if (user == null)
-                return false;
-            user.Fingerprints[fingerIndex] = template;
-            return save();
+            return change(userId, user => user.Fingerprints[fingerIndex] = template);
         }
 
         public bool SSR_DelUserTmpExt(int machineNumber, String userId, int fingerIndex)
         {
-            User user = find(userId);
-            if (user == null)
-                return false;
-            user.Fingerprints.Remove(fingerIndex);
-            return save();
+            return change(userId, user => user.Fingerprints.Remove(fingerIndex));
         }
 
         /// <summary>
@@ -407,11 +407,7 @@ namespace zkemkeeper
         public bool SetUserFaceStr(int machineNumber, String userId, int faceIndex, String face,
             int length)
         {
-            User user = find(userId);
-            if (user == null)
-                return false;
-            user.Face = face;
-            return save();
+            return change(userId, user => user.Face = face);
         }
 
         public bool DelUserFace(int machineNumber, String userId, int faceIndex)
