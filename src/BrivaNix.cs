@@ -308,17 +308,16 @@ namespace BrivaNix
 
         /// <summary>
         /// The privilege goes through toRemotePrivilege, so on BW a caller value of 3 is sent as
-        /// 14.
+        /// 14. The card number is written on BioFace only.
         /// </summary>
         public bool userUpdate(String userId, String password, String name, 
-            int privilege = 0, bool enabled = true)
+            int privilege = 0, bool enabled = true, String cardNumber = "")
         {
             switch (type)
             {
                 case TYPE_BIOFACE:
-                    // Empties the card number held by the SDK before the user write on both device
-                    // types.
-                    dev.SetStrCardNumber("");
+                    // Sets the card number held by the SDK before the user write; BW empties it.
+                    dev.SetStrCardNumber(cardNumber);
                     return dev.SSR_SetUserInfo(machineNumber, userId, name, password,
                         toRemotePrivilege(privilege), enabled);
 
@@ -347,6 +346,7 @@ namespace BrivaNix
                         out userInfo.userName, out userInfo.userPassword, 
                         out userInfo.userPrivilege, out userInfo.userEnabled) == false)
                         return false;
+                    dev.GetStrCardNumber(out userInfo.userCardNumber);
                     break;
 
                 case TYPE_BW:

@@ -425,7 +425,8 @@ namespace BrivaNix
                     {
                         if (!device.userUpdate(
                                 device.userInfo.userId, device.userInfo.userPassword,
-                                args[3], device.userInfo.userPrivilege, device.userInfo.userEnabled))
+                                args[3], device.userInfo.userPrivilege, device.userInfo.userEnabled,
+                                device.userInfo.userCardNumber))
                         {
                             json.setString("error", "104");
                             json.setString("errormsg", "unable-to-complete");
@@ -459,7 +460,8 @@ namespace BrivaNix
                     {
                         if (!device.userUpdate(
                                 device.userInfo.userId, args[3],
-                                device.userInfo.userName, device.userInfo.userPrivilege, device.userInfo.userEnabled))
+                                device.userInfo.userName, device.userInfo.userPrivilege, device.userInfo.userEnabled,
+                                device.userInfo.userCardNumber))
                         {
                             json.setString("error", "104");
                             json.setString("errormsg", "unable-to-complete");
@@ -493,7 +495,8 @@ namespace BrivaNix
                     {
                         if (!device.userUpdate(
                                 device.userInfo.userId, device.userInfo.userPassword,
-                                device.userInfo.userName, int.Parse(args[3]), device.userInfo.userEnabled))
+                                device.userInfo.userName, int.Parse(args[3]), device.userInfo.userEnabled,
+                                device.userInfo.userCardNumber))
                         {
                             json.setString("error", "104");
                             json.setString("errormsg", "unable-to-complete");

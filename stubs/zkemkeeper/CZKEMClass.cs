@@ -304,10 +304,15 @@ namespace zkemkeeper
             return give(user, out name, out password, out privilege, out enabled);
         }
 
+        /// <summary>
+        /// The user's card is left for GetStrCardNumber.
+        /// </summary>
         public bool SSR_GetUserInfo(int machineNumber, String userId, out String name,
             out String password, out int privilege, out bool enabled)
         {
-            return give(find(userId), out name, out password, out privilege, out enabled);
+            User user = find(userId);
+            cardNumber = user?.CardNumber ?? "";
+            return give(user, out name, out password, out privilege, out enabled);
         }
 
         public bool GetUserInfo(int machineNumber, int userId, ref String name,

@@ -182,9 +182,9 @@ namespace BrivaNix.Tests
         }
 
         [Theory]
-        [InlineData("bioface")]
-        [InlineData("bw")]
-        public void updateUserNameKeepsTheRest(String type)
+        [InlineData("bioface", "4711")]
+        [InlineData("bw", "")]
+        public void updateUserNameKeepsTheRest(String type, String card)
         {
             answer(type, "update-user-privilege", "1", "1");
             Assert.Equal("0", (String)answer(type, "update-user-name", "1", "Anna")["error"]);
@@ -192,6 +192,7 @@ namespace BrivaNix.Tests
             Assert.Equal("Anna", (String)data["userName"]);
             Assert.Equal("123", (String)data["userPassword"]);
             Assert.Equal(1, (int)data["userPrivilege"]);
+            Assert.Equal(card, (String)data["userCardNumber"]);
             Assert.True((bool)data["userEnabled"]);
         }
 
