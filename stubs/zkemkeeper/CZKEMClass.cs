@@ -114,8 +114,12 @@ namespace zkemkeeper
             return value != null || fail(ERROR_NO_DATA);
         }
 
+        /// <summary>
+        /// Hands out a user's fields; its card is left for GetStrCardNumber.
+        /// </summary>
         private bool give(User user, out String name, out String password, out int privilege, out bool enabled)
         {
+            cardNumber = user?.CardNumber ?? "";
             name = user?.Name ?? "";
             password = user?.Password ?? "";
             privilege = user?.Privilege ?? 0;
@@ -285,14 +289,13 @@ namespace zkemkeeper
         }
 
         /// <summary>
-        /// The next user of the pass; its card is left for GetStrCardNumber.
+        /// The next user of the pass.
         /// </summary>
         public bool SSR_GetAllUserInfo(int machineNumber, out String userId, out String name,
             out String password, out int privilege, out bool enabled)
         {
             User user = next(device?.Users, ref userCursor);
             userId = user?.Id ?? "";
-            cardNumber = user?.CardNumber ?? "";
             return give(user, out name, out password, out privilege, out enabled);
         }
 
@@ -304,15 +307,10 @@ namespace zkemkeeper
             return give(user, out name, out password, out privilege, out enabled);
         }
 
-        /// <summary>
-        /// The user's card is left for GetStrCardNumber.
-        /// </summary>
         public bool SSR_GetUserInfo(int machineNumber, String userId, out String name,
             out String password, out int privilege, out bool enabled)
         {
-            User user = find(userId);
-            cardNumber = user?.CardNumber ?? "";
-            return give(user, out name, out password, out privilege, out enabled);
+            return give(find(userId), out name, out password, out privilege, out enabled);
         }
 
         public bool GetUserInfo(int machineNumber, int userId, ref String name,
