@@ -52,8 +52,8 @@ namespace BrivaNix
 
             switch (args[0])
             {
-                case "bioface": deviceType = 1; break;
-                case "bw": deviceType = 2; break;
+                case "bioface": deviceType = ValriRaApi.TYPE_BIOFACE; break;
+                case "bw": deviceType = ValriRaApi.TYPE_BW; break;
                 default:
                     Console.WriteLine("Error: Invalid device type.");
                     return;
