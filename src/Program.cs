@@ -48,7 +48,7 @@ namespace BrivaNix
             int deviceType = 0;
 
             JsonElement json = new JsonElement(JsonElementType.OBJECT);
-            JsonElement jsonErr = new JsonElement(JsonElementType.ARRAY);
+            JsonElement jsonData = new JsonElement(JsonElementType.ARRAY);
 
             switch (args[0])
             {
@@ -139,9 +139,9 @@ namespace BrivaNix
                         jsonUser.setNumber("userPrivilege", device.userInfo.userPrivilege);
                         jsonUser.setString("userCardNumber", device.userInfo.userCardNumber);
                         jsonUser.setBool("userEnabled", device.userInfo.userEnabled);
-                        jsonErr.add(jsonUser);
+                        jsonData.add(jsonUser);
                     }
-                    json["data"] = jsonErr;
+                    json["data"] = jsonData;
                     break;
 
                 case "get-user":
@@ -667,20 +667,20 @@ namespace BrivaNix
                     }
                     while (device.logReadNext())
                     {
-                        JsonElement jsonUser = new JsonElement(JsonElementType.OBJECT);
-                        jsonUser.setString("logUserId", device.logInfo.logUserId);
-                        jsonUser.setNumber("logVerifyMode", device.logInfo.logVerifyMode);
-                        jsonUser.setNumber("logInOutMode", device.logInfo.logInOutMode);
-                        jsonUser.setNumber("logYear", device.logInfo.logYear);
-                        jsonUser.setNumber("logMonth", device.logInfo.logMonth);
-                        jsonUser.setNumber("logDay", device.logInfo.logDay);
-                        jsonUser.setNumber("logHour", device.logInfo.logHour);
-                        jsonUser.setNumber("logMinute", device.logInfo.logMinute);
-                        jsonUser.setNumber("logSecond", device.logInfo.logSecond);
-                        jsonUser.setNumber("logWorkCode", device.logInfo.logWorkCode);
-                        jsonErr.add(jsonUser);
+                        JsonElement jsonLog = new JsonElement(JsonElementType.OBJECT);
+                        jsonLog.setString("logUserId", device.logInfo.logUserId);
+                        jsonLog.setNumber("logVerifyMode", device.logInfo.logVerifyMode);
+                        jsonLog.setNumber("logInOutMode", device.logInfo.logInOutMode);
+                        jsonLog.setNumber("logYear", device.logInfo.logYear);
+                        jsonLog.setNumber("logMonth", device.logInfo.logMonth);
+                        jsonLog.setNumber("logDay", device.logInfo.logDay);
+                        jsonLog.setNumber("logHour", device.logInfo.logHour);
+                        jsonLog.setNumber("logMinute", device.logInfo.logMinute);
+                        jsonLog.setNumber("logSecond", device.logInfo.logSecond);
+                        jsonLog.setNumber("logWorkCode", device.logInfo.logWorkCode);
+                        jsonData.add(jsonLog);
                     }
-                    json["data"] = jsonErr;
+                    json["data"] = jsonData;
                     break;
 
                 case "open-door":
