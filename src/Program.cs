@@ -583,7 +583,7 @@ namespace BrivaNix
                         }
 
                         if (!device.userUpdate(
-                                data[0], data[2], data[1], int.Parse(data[3]), data[4] == "true" || data[4] == "1" ? true : false))
+                                data[0], data[2], data[1], int.Parse(data[3]), data[4] == "true" || data[4] == "1"))
                         {
                             json.setString("error", "104");
                             json.setString("errormsg", "unable to update basic user details: " + device.deviceGetLastError());
@@ -605,7 +605,7 @@ namespace BrivaNix
                         {
                             if (device.userInfo.fingerprints[i] != data[5 + i])
                             {
-                                System.Console.WriteLine("fingerprint: " + i);
+                                Console.WriteLine("fingerprint: " + i);
 
                                 if (!device.userWriteFingerprint(data[0], i, data[5 + i]))
                                 {
